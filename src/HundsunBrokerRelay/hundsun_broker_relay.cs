@@ -8,6 +8,86 @@ using pbc = global::Google.Protobuf.Collections;
 using pbr = global::Google.Protobuf.Reflection;
 using scg = global::System.Collections.Generic;
 namespace HundsunBrokerRelay {
+/// <summary>Holder for reflection information generated from hundsun_broker_relay.proto</summary>
+public static class HundsunBrokerRelayReflection {
+
+  #region Descriptor
+  /// <summary>File descriptor for hundsun_broker_relay.proto</summary>
+  public static pbr::FileDescriptor Descriptor {
+    get { return descriptor; }
+  }
+  private static pbr::FileDescriptor descriptor;
+
+  static HundsunBrokerRelayReflection() {
+    byte[] descriptorData = global::System.Convert.FromBase64String(
+        string.Concat(
+          "ChpodW5kc3VuX2Jyb2tlcl9yZWxheS5wcm90bxIUaHVuZHN1bl9icm9rZXJf",
+          "cmVsYXkiOQoRTG9naW5BY2NvdW50RmllbGQSEgoKYWNjb3VudF9pZBgBIAEo",
+          "CRIQCghwYXNzd29yZBgCIAEoCSJmChBMb2dpblJlc3VsdEZpZWxkEj8KCmVy",
+          "cm9yX2NvZGUYASABKA4yKy5odW5kc3VuX2Jyb2tlcl9yZWxheS5PcGVyYXRp",
+          "b25FcnJvckNvZGVEZWYSEQoJZXJyb3JfbXNnGAIgASgJIiUKD1JlcUFjY291",
+          "bnRGaWVsZBISCgphY2NvdW50X2lkGAEgASgJIoYBChNUcmFkaW5nQWNjb3Vu",
+          "dEZpZWxkEj8KCmVycm9yX2NvZGUYASABKA4yKy5odW5kc3VuX2Jyb2tlcl9y",
+          "ZWxheS5PcGVyYXRpb25FcnJvckNvZGVEZWYSFgoOZW5hYmxlX2JhbGFuY2UY",
+          "AiABKAESFgoOZnJvemVuX2JhbGFuY2UYAyABKAEiaQoNUG9zaXRpb25GaWVs",
+          "ZBIVCg1leGNoYW5nZV90eXBlGAEgASgJEhIKCnN0b2NrX2NvZGUYAiABKAkS",
+          "FgoOY3VycmVudF9hbW91bnQYAyABKAUSFQoNZW5hYmxlX2Ftb3VudBgEIAEo",
+          "BSIjCg1SZXFPcmRlckZpZWxkEhIKCmFjY291bnRfaWQYASABKAkiwAIKCk9y",
+          "ZGVyRmllbGQSEAoIYmF0Y2hfbm8YASABKAUSEgoKZW50cnVzdF9ubxgCIAEo",
+          "CRIVCg1leGNoYW5nZV90eXBlGAMgASgJEhIKCnN0b2NrX2NvZGUYBCABKAkS",
+          "EgoKZW50cnVzdF9icxgFIAEoCRIVCg1lbnRydXN0X3ByaWNlGAYgASgBEhYK",
+          "DmVudHJ1c3RfYW1vdW50GAcgASgFEhcKD2J1c2luZXNzX2Ftb3VudBgIIAEo",
+          "BRIWCg5idXNpbmVzc19wcmljZRgJIAEoARIUCgxlbnRydXN0X3R5cGUYCiAB",
+          "KAkSFgoOZW50cnVzdF9zdGF0dXMYCyABKAkSFAoMZW50cnVzdF90aW1lGAwg",
+          "ASgFEhQKDGVudHJ1c3RfcHJvcBgNIAEoCRITCgtjYW5jZWxfaW5mbxgOIAEo",
+          "CSK7AQoPSW5wdXRPcmRlckZpZWxkEhIKCmFjY291bnRfaWQYASABKAkSFQoN",
+          "ZXhjaGFuZ2VfdHlwZRgCIAEoCRISCgpzdG9ja19jb2RlGAMgASgJEhYKDmVu",
+          "dHJ1c3RfYW1vdW50GAQgASgFEhUKDWVudHJ1c3RfcHJpY2UYBSABKAESEgoK",
+          "ZW50cnVzdF9icxgGIAEoCRIUCgxlbnRydXN0X3Byb3AYByABKAkSEAoIYmF0",
+          "Y2hfbm8YCCABKAkifwoVSW5wdXRPcmRlclJlc3VsdEZpZWxkEj8KCmVycm9y",
+          "X2NvZGUYASABKA4yKy5odW5kc3VuX2Jyb2tlcl9yZWxheS5PcGVyYXRpb25F",
+          "cnJvckNvZGVEZWYSEQoJZXJyb3JfbXNnGAIgASgJEhIKCmVudHJ1c3Rfbm8Y",
+          "AyABKAkiOgoQQ2FuY2VsT3JkZXJGaWVsZBISCgphY2NvdW50X2lkGAEgASgJ",
+          "EhIKCmVudHJ1c3Rfbm8YAiABKAkigAEKFkNhbmNlbE9yZGVyUmVzdWx0Rmll",
+          "bGQSPwoKZXJyb3JfY29kZRgBIAEoDjIrLmh1bmRzdW5fYnJva2VyX3JlbGF5",
+          "Lk9wZXJhdGlvbkVycm9yQ29kZURlZhIRCgllcnJvcl9tc2cYAiABKAkSEgoK",
+          "ZW50cnVzdF9ubxgDIAEoCSpuChVPcGVyYXRpb25FcnJvckNvZGVEZWYSFAoQ",
+          "T3BlcmF0aW9uU3VjY2VlZBAAEhMKD0FjY291bnROb3RFeGlzdBABEhUKEUFj",
+          "Y291bnRJbml0RmFpbGVkEAISEwoPQWNjb3VudE5vdExvZ2luEAMy1AQKDFJl",
+          "bGF5SGFuZGxlchJfCgxMb2dpbkFjY291bnQSJy5odW5kc3VuX2Jyb2tlcl9y",
+          "ZWxheS5Mb2dpbkFjY291bnRGaWVsZBomLmh1bmRzdW5fYnJva2VyX3JlbGF5",
+          "LkxvZ2luUmVzdWx0RmllbGQSYgoOUmVxQWNjb3VudEluZm8SJS5odW5kc3Vu",
+          "X2Jyb2tlcl9yZWxheS5SZXFBY2NvdW50RmllbGQaKS5odW5kc3VuX2Jyb2tl",
+          "cl9yZWxheS5UcmFkaW5nQWNjb3VudEZpZWxkElwKDFJlcVBvc2l0aW9ucxIl",
+          "Lmh1bmRzdW5fYnJva2VyX3JlbGF5LlJlcUFjY291bnRGaWVsZBojLmh1bmRz",
+          "dW5fYnJva2VyX3JlbGF5LlBvc2l0aW9uRmllbGQwARJZCg5SZXFUb2RheU9y",
+          "ZGVycxIjLmh1bmRzdW5fYnJva2VyX3JlbGF5LlJlcU9yZGVyRmllbGQaIC5o",
+          "dW5kc3VuX2Jyb2tlcl9yZWxheS5PcmRlckZpZWxkMAESYQoLSW5zZXJ0T3Jk",
+          "ZXISJS5odW5kc3VuX2Jyb2tlcl9yZWxheS5JbnB1dE9yZGVyRmllbGQaKy5o",
+          "dW5kc3VuX2Jyb2tlcl9yZWxheS5JbnB1dE9yZGVyUmVzdWx0RmllbGQSYwoL",
+          "Q2FuY2VsT3JkZXISJi5odW5kc3VuX2Jyb2tlcl9yZWxheS5DYW5jZWxPcmRl",
+          "ckZpZWxkGiwuaHVuZHN1bl9icm9rZXJfcmVsYXkuQ2FuY2VsT3JkZXJSZXN1",
+          "bHRGaWVsZEIVqgISSHVuZHN1bkJyb2tlclJlbGF5YgZwcm90bzM="));
+    descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+        new pbr::FileDescriptor[] { },
+        new pbr::GeneratedClrTypeInfo(new[] {typeof(global::HundsunBrokerRelay.OperationErrorCodeDef), }, null, new pbr::GeneratedClrTypeInfo[] {
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.LoginAccountField), global::HundsunBrokerRelay.LoginAccountField.Parser, new[]{ "AccountId", "Password" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.LoginResultField), global::HundsunBrokerRelay.LoginResultField.Parser, new[]{ "ErrorCode", "ErrorMsg" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.ReqAccountField), global::HundsunBrokerRelay.ReqAccountField.Parser, new[]{ "AccountId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.TradingAccountField), global::HundsunBrokerRelay.TradingAccountField.Parser, new[]{ "ErrorCode", "EnableBalance", "FrozenBalance" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.PositionField), global::HundsunBrokerRelay.PositionField.Parser, new[]{ "ExchangeType", "StockCode", "CurrentAmount", "EnableAmount" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.ReqOrderField), global::HundsunBrokerRelay.ReqOrderField.Parser, new[]{ "AccountId" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.OrderField), global::HundsunBrokerRelay.OrderField.Parser, new[]{ "BatchNo", "EntrustNo", "ExchangeType", "StockCode", "EntrustBs", "EntrustPrice", "EntrustAmount", "BusinessAmount", "BusinessPrice", "EntrustType", "EntrustStatus", "EntrustTime", "EntrustProp", "CancelInfo" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.InputOrderField), global::HundsunBrokerRelay.InputOrderField.Parser, new[]{ "AccountId", "ExchangeType", "StockCode", "EntrustAmount", "EntrustPrice", "EntrustBs", "EntrustProp", "BatchNo" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.InputOrderResultField), global::HundsunBrokerRelay.InputOrderResultField.Parser, new[]{ "ErrorCode", "ErrorMsg", "EntrustNo" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.CancelOrderField), global::HundsunBrokerRelay.CancelOrderField.Parser, new[]{ "AccountId", "EntrustNo" }, null, null, null, null),
+          new pbr::GeneratedClrTypeInfo(typeof(global::HundsunBrokerRelay.CancelOrderResultField), global::HundsunBrokerRelay.CancelOrderResultField.Parser, new[]{ "ErrorCode", "ErrorMsg", "EntrustNo" }, null, null, null, null)
+        }));
+  }
+  #endregion
+
+}
+
 #region Messages
 [global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
 public sealed class OrderField : pb::IMessage<OrderField>, pb::IBufferMessage {
@@ -830,6 +910,1548 @@ public sealed class InputOrderField : pb::IMessage<InputOrderField>, pb::IBuffer
         }
         case 66: {
           BatchNo = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class LoginAccountField : pb::IMessage<LoginAccountField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<LoginAccountField> _parser = new pb::MessageParser<LoginAccountField>(() => new LoginAccountField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<LoginAccountField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[0]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public LoginAccountField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public LoginAccountField(LoginAccountField other) : this() {
+    accountId_ = other.accountId_;
+    password_ = other.password_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public LoginAccountField Clone() {
+    return new LoginAccountField(this);
+  }
+
+  /// <summary>Field number for the "account_id" field.</summary>
+  public const int AccountIdFieldNumber = 1;
+  private string accountId_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string AccountId {
+    get { return accountId_; }
+    set {
+      accountId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  /// <summary>Field number for the "password" field.</summary>
+  public const int PasswordFieldNumber = 2;
+  private string password_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string Password {
+    get { return password_; }
+    set {
+      password_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as LoginAccountField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(LoginAccountField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (AccountId != other.AccountId) return false;
+    if (Password != other.Password) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (AccountId.Length != 0) hash ^= AccountId.GetHashCode();
+    if (Password.Length != 0) hash ^= Password.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (AccountId.Length != 0) {
+      output.WriteRawTag(10);
+      output.WriteString(AccountId);
+    }
+    if (Password.Length != 0) {
+      output.WriteRawTag(18);
+      output.WriteString(Password);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (AccountId.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(AccountId);
+    }
+    if (Password.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(Password);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(LoginAccountField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.AccountId.Length != 0) {
+      AccountId = other.AccountId;
+    }
+    if (other.Password.Length != 0) {
+      Password = other.Password;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 10: {
+          AccountId = input.ReadString();
+          break;
+        }
+        case 18: {
+          Password = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class LoginResultField : pb::IMessage<LoginResultField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<LoginResultField> _parser = new pb::MessageParser<LoginResultField>(() => new LoginResultField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<LoginResultField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[1]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public LoginResultField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public LoginResultField(LoginResultField other) : this() {
+    errorCode_ = other.errorCode_;
+    errorMsg_ = other.errorMsg_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public LoginResultField Clone() {
+    return new LoginResultField(this);
+  }
+
+  /// <summary>Field number for the "error_code" field.</summary>
+  public const int ErrorCodeFieldNumber = 1;
+  private global::HundsunBrokerRelay.OperationErrorCodeDef errorCode_ = global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public global::HundsunBrokerRelay.OperationErrorCodeDef ErrorCode {
+    get { return errorCode_; }
+    set {
+      errorCode_ = value;
+    }
+  }
+
+  /// <summary>Field number for the "error_msg" field.</summary>
+  public const int ErrorMsgFieldNumber = 2;
+  private string errorMsg_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string ErrorMsg {
+    get { return errorMsg_; }
+    set {
+      errorMsg_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as LoginResultField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(LoginResultField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (ErrorCode != other.ErrorCode) return false;
+    if (ErrorMsg != other.ErrorMsg) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) hash ^= ErrorCode.GetHashCode();
+    if (ErrorMsg.Length != 0) hash ^= ErrorMsg.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      output.WriteRawTag(8);
+      output.WriteEnum((int) ErrorCode);
+    }
+    if (ErrorMsg.Length != 0) {
+      output.WriteRawTag(18);
+      output.WriteString(ErrorMsg);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ErrorCode);
+    }
+    if (ErrorMsg.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(ErrorMsg);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(LoginResultField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      ErrorCode = other.ErrorCode;
+    }
+    if (other.ErrorMsg.Length != 0) {
+      ErrorMsg = other.ErrorMsg;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 8: {
+          ErrorCode = (global::HundsunBrokerRelay.OperationErrorCodeDef) input.ReadEnum();
+          break;
+        }
+        case 18: {
+          ErrorMsg = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class ReqAccountField : pb::IMessage<ReqAccountField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<ReqAccountField> _parser = new pb::MessageParser<ReqAccountField>(() => new ReqAccountField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<ReqAccountField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[2]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public ReqAccountField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public ReqAccountField(ReqAccountField other) : this() {
+    accountId_ = other.accountId_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public ReqAccountField Clone() {
+    return new ReqAccountField(this);
+  }
+
+  /// <summary>Field number for the "account_id" field.</summary>
+  public const int AccountIdFieldNumber = 1;
+  private string accountId_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string AccountId {
+    get { return accountId_; }
+    set {
+      accountId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as ReqAccountField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(ReqAccountField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (AccountId != other.AccountId) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (AccountId.Length != 0) hash ^= AccountId.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (AccountId.Length != 0) {
+      output.WriteRawTag(10);
+      output.WriteString(AccountId);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (AccountId.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(AccountId);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(ReqAccountField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.AccountId.Length != 0) {
+      AccountId = other.AccountId;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 10: {
+          AccountId = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class TradingAccountField : pb::IMessage<TradingAccountField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<TradingAccountField> _parser = new pb::MessageParser<TradingAccountField>(() => new TradingAccountField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<TradingAccountField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[3]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public TradingAccountField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public TradingAccountField(TradingAccountField other) : this() {
+    errorCode_ = other.errorCode_;
+    enableBalance_ = other.enableBalance_;
+    frozenBalance_ = other.frozenBalance_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public TradingAccountField Clone() {
+    return new TradingAccountField(this);
+  }
+
+  /// <summary>Field number for the "error_code" field.</summary>
+  public const int ErrorCodeFieldNumber = 1;
+  private global::HundsunBrokerRelay.OperationErrorCodeDef errorCode_ = global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public global::HundsunBrokerRelay.OperationErrorCodeDef ErrorCode {
+    get { return errorCode_; }
+    set {
+      errorCode_ = value;
+    }
+  }
+
+  /// <summary>Field number for the "enable_balance" field.</summary>
+  public const int EnableBalanceFieldNumber = 2;
+  private double enableBalance_;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public double EnableBalance {
+    get { return enableBalance_; }
+    set {
+      enableBalance_ = value;
+    }
+  }
+
+  /// <summary>Field number for the "frozen_balance" field.</summary>
+  public const int FrozenBalanceFieldNumber = 3;
+  private double frozenBalance_;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public double FrozenBalance {
+    get { return frozenBalance_; }
+    set {
+      frozenBalance_ = value;
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as TradingAccountField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(TradingAccountField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (ErrorCode != other.ErrorCode) return false;
+    if (!pbc::ProtobufEqualityComparers.BitwiseDoubleEqualityComparer.Equals(EnableBalance, other.EnableBalance)) return false;
+    if (!pbc::ProtobufEqualityComparers.BitwiseDoubleEqualityComparer.Equals(FrozenBalance, other.FrozenBalance)) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) hash ^= ErrorCode.GetHashCode();
+    if (EnableBalance != 0D) hash ^= pbc::ProtobufEqualityComparers.BitwiseDoubleEqualityComparer.GetHashCode(EnableBalance);
+    if (FrozenBalance != 0D) hash ^= pbc::ProtobufEqualityComparers.BitwiseDoubleEqualityComparer.GetHashCode(FrozenBalance);
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      output.WriteRawTag(8);
+      output.WriteEnum((int) ErrorCode);
+    }
+    if (EnableBalance != 0D) {
+      output.WriteRawTag(17);
+      output.WriteDouble(EnableBalance);
+    }
+    if (FrozenBalance != 0D) {
+      output.WriteRawTag(25);
+      output.WriteDouble(FrozenBalance);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ErrorCode);
+    }
+    if (EnableBalance != 0D) {
+      size += 1 + 8;
+    }
+    if (FrozenBalance != 0D) {
+      size += 1 + 8;
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(TradingAccountField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      ErrorCode = other.ErrorCode;
+    }
+    if (other.EnableBalance != 0D) {
+      EnableBalance = other.EnableBalance;
+    }
+    if (other.FrozenBalance != 0D) {
+      FrozenBalance = other.FrozenBalance;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 8: {
+          ErrorCode = (global::HundsunBrokerRelay.OperationErrorCodeDef) input.ReadEnum();
+          break;
+        }
+        case 17: {
+          EnableBalance = input.ReadDouble();
+          break;
+        }
+        case 25: {
+          FrozenBalance = input.ReadDouble();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class PositionField : pb::IMessage<PositionField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<PositionField> _parser = new pb::MessageParser<PositionField>(() => new PositionField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<PositionField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[4]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public PositionField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public PositionField(PositionField other) : this() {
+    exchangeType_ = other.exchangeType_;
+    stockCode_ = other.stockCode_;
+    currentAmount_ = other.currentAmount_;
+    enableAmount_ = other.enableAmount_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public PositionField Clone() {
+    return new PositionField(this);
+  }
+
+  /// <summary>Field number for the "exchange_type" field.</summary>
+  public const int ExchangeTypeFieldNumber = 1;
+  private string exchangeType_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string ExchangeType {
+    get { return exchangeType_; }
+    set {
+      exchangeType_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  /// <summary>Field number for the "stock_code" field.</summary>
+  public const int StockCodeFieldNumber = 2;
+  private string stockCode_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string StockCode {
+    get { return stockCode_; }
+    set {
+      stockCode_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  /// <summary>Field number for the "current_amount" field.</summary>
+  public const int CurrentAmountFieldNumber = 3;
+  private int currentAmount_;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CurrentAmount {
+    get { return currentAmount_; }
+    set {
+      currentAmount_ = value;
+    }
+  }
+
+  /// <summary>Field number for the "enable_amount" field.</summary>
+  public const int EnableAmountFieldNumber = 4;
+  private int enableAmount_;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int EnableAmount {
+    get { return enableAmount_; }
+    set {
+      enableAmount_ = value;
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as PositionField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(PositionField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (ExchangeType != other.ExchangeType) return false;
+    if (StockCode != other.StockCode) return false;
+    if (CurrentAmount != other.CurrentAmount) return false;
+    if (EnableAmount != other.EnableAmount) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (ExchangeType.Length != 0) hash ^= ExchangeType.GetHashCode();
+    if (StockCode.Length != 0) hash ^= StockCode.GetHashCode();
+    if (CurrentAmount != 0) hash ^= CurrentAmount.GetHashCode();
+    if (EnableAmount != 0) hash ^= EnableAmount.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (ExchangeType.Length != 0) {
+      output.WriteRawTag(10);
+      output.WriteString(ExchangeType);
+    }
+    if (StockCode.Length != 0) {
+      output.WriteRawTag(18);
+      output.WriteString(StockCode);
+    }
+    if (CurrentAmount != 0) {
+      output.WriteRawTag(24);
+      output.WriteInt32(CurrentAmount);
+    }
+    if (EnableAmount != 0) {
+      output.WriteRawTag(32);
+      output.WriteInt32(EnableAmount);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (ExchangeType.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(ExchangeType);
+    }
+    if (StockCode.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(StockCode);
+    }
+    if (CurrentAmount != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeInt32Size(CurrentAmount);
+    }
+    if (EnableAmount != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeInt32Size(EnableAmount);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(PositionField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.ExchangeType.Length != 0) {
+      ExchangeType = other.ExchangeType;
+    }
+    if (other.StockCode.Length != 0) {
+      StockCode = other.StockCode;
+    }
+    if (other.CurrentAmount != 0) {
+      CurrentAmount = other.CurrentAmount;
+    }
+    if (other.EnableAmount != 0) {
+      EnableAmount = other.EnableAmount;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 10: {
+          ExchangeType = input.ReadString();
+          break;
+        }
+        case 18: {
+          StockCode = input.ReadString();
+          break;
+        }
+        case 24: {
+          CurrentAmount = input.ReadInt32();
+          break;
+        }
+        case 32: {
+          EnableAmount = input.ReadInt32();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class ReqOrderField : pb::IMessage<ReqOrderField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<ReqOrderField> _parser = new pb::MessageParser<ReqOrderField>(() => new ReqOrderField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<ReqOrderField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[5]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public ReqOrderField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public ReqOrderField(ReqOrderField other) : this() {
+    accountId_ = other.accountId_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public ReqOrderField Clone() {
+    return new ReqOrderField(this);
+  }
+
+  /// <summary>Field number for the "account_id" field.</summary>
+  public const int AccountIdFieldNumber = 1;
+  private string accountId_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string AccountId {
+    get { return accountId_; }
+    set {
+      accountId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as ReqOrderField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(ReqOrderField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (AccountId != other.AccountId) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (AccountId.Length != 0) hash ^= AccountId.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (AccountId.Length != 0) {
+      output.WriteRawTag(10);
+      output.WriteString(AccountId);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (AccountId.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(AccountId);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(ReqOrderField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.AccountId.Length != 0) {
+      AccountId = other.AccountId;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 10: {
+          AccountId = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class InputOrderResultField : pb::IMessage<InputOrderResultField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<InputOrderResultField> _parser = new pb::MessageParser<InputOrderResultField>(() => new InputOrderResultField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<InputOrderResultField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[8]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public InputOrderResultField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public InputOrderResultField(InputOrderResultField other) : this() {
+    errorCode_ = other.errorCode_;
+    errorMsg_ = other.errorMsg_;
+    entrustNo_ = other.entrustNo_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public InputOrderResultField Clone() {
+    return new InputOrderResultField(this);
+  }
+
+  /// <summary>Field number for the "error_code" field.</summary>
+  public const int ErrorCodeFieldNumber = 1;
+  private global::HundsunBrokerRelay.OperationErrorCodeDef errorCode_ = global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public global::HundsunBrokerRelay.OperationErrorCodeDef ErrorCode {
+    get { return errorCode_; }
+    set {
+      errorCode_ = value;
+    }
+  }
+
+  /// <summary>Field number for the "error_msg" field.</summary>
+  public const int ErrorMsgFieldNumber = 2;
+  private string errorMsg_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string ErrorMsg {
+    get { return errorMsg_; }
+    set {
+      errorMsg_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  /// <summary>Field number for the "entrust_no" field.</summary>
+  public const int EntrustNoFieldNumber = 3;
+  private string entrustNo_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string EntrustNo {
+    get { return entrustNo_; }
+    set {
+      entrustNo_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as InputOrderResultField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(InputOrderResultField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (ErrorCode != other.ErrorCode) return false;
+    if (ErrorMsg != other.ErrorMsg) return false;
+    if (EntrustNo != other.EntrustNo) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) hash ^= ErrorCode.GetHashCode();
+    if (ErrorMsg.Length != 0) hash ^= ErrorMsg.GetHashCode();
+    if (EntrustNo.Length != 0) hash ^= EntrustNo.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      output.WriteRawTag(8);
+      output.WriteEnum((int) ErrorCode);
+    }
+    if (ErrorMsg.Length != 0) {
+      output.WriteRawTag(18);
+      output.WriteString(ErrorMsg);
+    }
+    if (EntrustNo.Length != 0) {
+      output.WriteRawTag(26);
+      output.WriteString(EntrustNo);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ErrorCode);
+    }
+    if (ErrorMsg.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(ErrorMsg);
+    }
+    if (EntrustNo.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(EntrustNo);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(InputOrderResultField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      ErrorCode = other.ErrorCode;
+    }
+    if (other.ErrorMsg.Length != 0) {
+      ErrorMsg = other.ErrorMsg;
+    }
+    if (other.EntrustNo.Length != 0) {
+      EntrustNo = other.EntrustNo;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 8: {
+          ErrorCode = (global::HundsunBrokerRelay.OperationErrorCodeDef) input.ReadEnum();
+          break;
+        }
+        case 18: {
+          ErrorMsg = input.ReadString();
+          break;
+        }
+        case 26: {
+          EntrustNo = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class CancelOrderField : pb::IMessage<CancelOrderField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<CancelOrderField> _parser = new pb::MessageParser<CancelOrderField>(() => new CancelOrderField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<CancelOrderField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[9]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public CancelOrderField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public CancelOrderField(CancelOrderField other) : this() {
+    accountId_ = other.accountId_;
+    entrustNo_ = other.entrustNo_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public CancelOrderField Clone() {
+    return new CancelOrderField(this);
+  }
+
+  /// <summary>Field number for the "account_id" field.</summary>
+  public const int AccountIdFieldNumber = 1;
+  private string accountId_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string AccountId {
+    get { return accountId_; }
+    set {
+      accountId_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  /// <summary>Field number for the "entrust_no" field.</summary>
+  public const int EntrustNoFieldNumber = 2;
+  private string entrustNo_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string EntrustNo {
+    get { return entrustNo_; }
+    set {
+      entrustNo_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as CancelOrderField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(CancelOrderField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (AccountId != other.AccountId) return false;
+    if (EntrustNo != other.EntrustNo) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (AccountId.Length != 0) hash ^= AccountId.GetHashCode();
+    if (EntrustNo.Length != 0) hash ^= EntrustNo.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (AccountId.Length != 0) {
+      output.WriteRawTag(10);
+      output.WriteString(AccountId);
+    }
+    if (EntrustNo.Length != 0) {
+      output.WriteRawTag(18);
+      output.WriteString(EntrustNo);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (AccountId.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(AccountId);
+    }
+    if (EntrustNo.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(EntrustNo);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(CancelOrderField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.AccountId.Length != 0) {
+      AccountId = other.AccountId;
+    }
+    if (other.EntrustNo.Length != 0) {
+      EntrustNo = other.EntrustNo;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 10: {
+          AccountId = input.ReadString();
+          break;
+        }
+        case 18: {
+          EntrustNo = input.ReadString();
+          break;
+        }
+      }
+    }
+  }
+}
+
+[global::System.Diagnostics.DebuggerDisplayAttribute("{ToString(),nq}")]
+public sealed class CancelOrderResultField : pb::IMessage<CancelOrderResultField>, pb::IBufferMessage {
+  private static readonly pb::MessageParser<CancelOrderResultField> _parser = new pb::MessageParser<CancelOrderResultField>(() => new CancelOrderResultField());
+  private pb::UnknownFieldSet _unknownFields;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pb::MessageParser<CancelOrderResultField> Parser { get { return _parser; } }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public static pbr::MessageDescriptor Descriptor {
+    get { return global::HundsunBrokerRelay.HundsunBrokerRelayReflection.Descriptor.MessageTypes[10]; }
+  }
+
+  pbr::MessageDescriptor pb::IMessage.Descriptor {
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    get { return Descriptor; }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public CancelOrderResultField() {
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public CancelOrderResultField(CancelOrderResultField other) : this() {
+    errorCode_ = other.errorCode_;
+    errorMsg_ = other.errorMsg_;
+    entrustNo_ = other.entrustNo_;
+    _unknownFields = pb::UnknownFieldSet.Clone(other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public CancelOrderResultField Clone() {
+    return new CancelOrderResultField(this);
+  }
+
+  /// <summary>Field number for the "error_code" field.</summary>
+  public const int ErrorCodeFieldNumber = 1;
+  private global::HundsunBrokerRelay.OperationErrorCodeDef errorCode_ = global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed;
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public global::HundsunBrokerRelay.OperationErrorCodeDef ErrorCode {
+    get { return errorCode_; }
+    set {
+      errorCode_ = value;
+    }
+  }
+
+  /// <summary>Field number for the "error_msg" field.</summary>
+  public const int ErrorMsgFieldNumber = 2;
+  private string errorMsg_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string ErrorMsg {
+    get { return errorMsg_; }
+    set {
+      errorMsg_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  /// <summary>Field number for the "entrust_no" field.</summary>
+  public const int EntrustNoFieldNumber = 3;
+  private string entrustNo_ = "";
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public string EntrustNo {
+    get { return entrustNo_; }
+    set {
+      entrustNo_ = pb::ProtoPreconditions.CheckNotNull(value, "value");
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override bool Equals(object other) {
+    return Equals(other as CancelOrderResultField);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public bool Equals(CancelOrderResultField other) {
+    if (ReferenceEquals(other, null)) {
+      return false;
+    }
+    if (ReferenceEquals(other, this)) {
+      return true;
+    }
+    if (ErrorCode != other.ErrorCode) return false;
+    if (ErrorMsg != other.ErrorMsg) return false;
+    if (EntrustNo != other.EntrustNo) return false;
+    return Equals(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override int GetHashCode() {
+    int hash = 1;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) hash ^= ErrorCode.GetHashCode();
+    if (ErrorMsg.Length != 0) hash ^= ErrorMsg.GetHashCode();
+    if (EntrustNo.Length != 0) hash ^= EntrustNo.GetHashCode();
+    if (_unknownFields != null) {
+      hash ^= _unknownFields.GetHashCode();
+    }
+    return hash;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public override string ToString() {
+    return pb::JsonFormatter.ToDiagnosticString(this);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void WriteTo(pb::CodedOutputStream output) {
+    output.WriteRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalWriteTo(ref pb::WriteContext output) {
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      output.WriteRawTag(8);
+      output.WriteEnum((int) ErrorCode);
+    }
+    if (ErrorMsg.Length != 0) {
+      output.WriteRawTag(18);
+      output.WriteString(ErrorMsg);
+    }
+    if (EntrustNo.Length != 0) {
+      output.WriteRawTag(26);
+      output.WriteString(EntrustNo);
+    }
+    if (_unknownFields != null) {
+      _unknownFields.WriteTo(ref output);
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public int CalculateSize() {
+    int size = 0;
+    if (ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ErrorCode);
+    }
+    if (ErrorMsg.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(ErrorMsg);
+    }
+    if (EntrustNo.Length != 0) {
+      size += 1 + pb::CodedOutputStream.ComputeStringSize(EntrustNo);
+    }
+    if (_unknownFields != null) {
+      size += _unknownFields.CalculateSize();
+    }
+    return size;
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(CancelOrderResultField other) {
+    if (other == null) {
+      return;
+    }
+    if (other.ErrorCode != global::HundsunBrokerRelay.OperationErrorCodeDef.OperationSucceed) {
+      ErrorCode = other.ErrorCode;
+    }
+    if (other.ErrorMsg.Length != 0) {
+      ErrorMsg = other.ErrorMsg;
+    }
+    if (other.EntrustNo.Length != 0) {
+      EntrustNo = other.EntrustNo;
+    }
+    _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  public void MergeFrom(pb::CodedInputStream input) {
+    input.ReadRawMessage(this);
+  }
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+  void pb::IBufferMessage.InternalMergeFrom(ref pb::ParseContext input) {
+    uint tag;
+    while ((tag = input.ReadTag()) != 0) {
+    switch(tag) {
+        default:
+          _unknownFields = pb::UnknownFieldSet.MergeFieldFrom(_unknownFields, ref input);
+          break;
+        case 8: {
+          ErrorCode = (global::HundsunBrokerRelay.OperationErrorCodeDef) input.ReadEnum();
+          break;
+        }
+        case 18: {
+          ErrorMsg = input.ReadString();
+          break;
+        }
+        case 26: {
+          EntrustNo = input.ReadString();
           break;
         }
       }
