@@ -40,7 +40,7 @@ namespace Jupiter.BrokerApiAdapter
 
         public IwinApiAdapter()
         {
-            apiType_ = BrokerApiType.Iwin;
+            apiType_ = BrokerApiType.IWIN;
 
         }
 
@@ -92,8 +92,8 @@ namespace Jupiter.BrokerApiAdapter
 
             NativeStringToExchangeTypeDict = new Dictionary<string, ExchangeType>()
             {
-                { "SSE", ExchangeType.SSE },
-                { "SZSE", ExchangeType.SZE },
+                { "SSE", ExchangeType.Sh },
+                { "SZSE", ExchangeType.Sz },
             };
 
             // Native order status is a one-character code. A code missing from this map is not
@@ -103,12 +103,12 @@ namespace Jupiter.BrokerApiAdapter
                 {    "a"  ,    OrderStatusType.Pending     },
                 {    "b"  ,    OrderStatusType.Pending     },
                 {    "c"  ,    OrderStatusType.Pending     },
-                {    "3"  ,    OrderStatusType.PartialFilled },
+                {    "3"  ,    OrderStatusType.PartiallyFilled },
                 {    "1"  ,    OrderStatusType.PartialCanceled },
-                {    "0"  ,    OrderStatusType.Filled      },
-                {    "2"  ,    OrderStatusType.Canceled    },
-                {    "4"  ,    OrderStatusType.Canceled    },
-                {    "5"  ,    OrderStatusType.Canceled    },
+                {    "0"  ,    OrderStatusType.OsCompleted      },
+                {    "2"  ,    OrderStatusType.OsCanceled    },
+                {    "4"  ,    OrderStatusType.OsCanceled    },
+                {    "5"  ,    OrderStatusType.OsCanceled    },
             };
 
             NativeStringToOrderSideTypeDict = new Dictionary<string, OrderSideType>()
@@ -554,11 +554,11 @@ namespace Jupiter.BrokerApiAdapter
             string strVarKey = "";
             // Any other exchange gives "", which produces an instrument id with an empty exchange
             // part.
-            if (d == ExchangeType.SZE)
+            if (d == ExchangeType.Sz)
             {
                 strVarKey = "SZSE";
             }
-            else if (d == ExchangeType.SSE)
+            else if (d == ExchangeType.Sh)
             {
                 strVarKey = "SSE";
             }

@@ -68,7 +68,7 @@ namespace Jupiter.BrokerApiAdapter
 
         public ToraApiAdapter()
         {
-            apiType_ = BrokerApiType.Tora_Api;
+            apiType_ = BrokerApiType.TORA;
         }
 
         public override void Init(AccountConfig accountConfig)
@@ -131,15 +131,15 @@ namespace Jupiter.BrokerApiAdapter
             // Canceled.
             NativeStringToOrderStatusTypeDict = new Dictionary<string, OrderStatusType>
             {
-                { "#", OrderStatusType.Unknown },
-                { "0", OrderStatusType.Unknown },
-                { "1", OrderStatusType.Unknown },
+                { "#", OrderStatusType.OsUnknown },
+                { "0", OrderStatusType.OsUnknown },
+                { "1", OrderStatusType.OsUnknown },
                 { "2", OrderStatusType.Submitted },
                 { "3", OrderStatusType.NewCreated },
                 { "4", OrderStatusType.PartiallyFilled },
-                { "5", OrderStatusType.Canceled },
-                { "6", OrderStatusType.Canceled },
-                { "7", OrderStatusType.Error }
+                { "5", OrderStatusType.OsCanceled },
+                { "6", OrderStatusType.OsCanceled },
+                { "7", OrderStatusType.OsError }
             };
             // Must stay the inverse of ConvertOrderSideTypeToNativeString, so that sides sent and
             // sides reported round-trip.
@@ -422,7 +422,7 @@ namespace Jupiter.BrokerApiAdapter
                 field.Price = Math.Round(field.Price, field.ValidPrecision);
                 toraTdAdapter_.InsertOrder(ConvertInputFieldToNativeField(field));
 
-                insertResult.SetErrorInfo(TransactionErrorCode.TecOk, "");
+                insertResult.SetErrorInfo(TransactionErrorCode.Success, "");
 
                 return true;
             }
@@ -497,7 +497,7 @@ namespace Jupiter.BrokerApiAdapter
 
                 toraTdAdapter_.CancelOrder(ConvertCancelFieldToNativeField(field));
 
-                cancelResult.SetErrorInfo(TransactionErrorCode.TecOk, "");
+                cancelResult.SetErrorInfo(TransactionErrorCode.Success, "");
 
                 return true;
             }
@@ -740,7 +740,7 @@ namespace Jupiter.BrokerApiAdapter
             // broker's status message.
             if (data.OrderSubmitStatus == ((int)'4'))
             {
-                order.OrderStatus = OrderStatusType.Error;
+                order.OrderStatus = OrderStatusType.OsError;
                 order.ErrorInfo = new TransactionErrorInfo
                 {
                     ErrorCode = TransactionErrorCode.TecBrokerRespDisorder,
