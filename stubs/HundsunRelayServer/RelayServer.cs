@@ -117,25 +117,23 @@ namespace HundsunRelayServer {
             }
         }
 
-        public virtual async Task ReqPositions(ReqAccountField request, IServerStreamWriter<PositionField> responseStream, ServerCallContext context) {
-            List<PositionField> positions;
-            lock (lock_) {
-                positions = Find(request.AccountId, out var account) == OperationErrorCodeDef.OperationSucceed
-                    ? account.Positions.Select(p => p.Clone()).ToList() : new List<PositionField>();
-            }
-            foreach (var position in positions) {
-                await responseStream.WriteAsync(position);
-            }
+        public virtual Task ReqPositions(ReqAccountField request, IServerStreamWriter<PositionField> responseStream, ServerCallContext context) {
+            return WriteAll(request.AccountId, account => account.Positions, responseStream);
         }
 
-        public virtual async Task ReqTodayOrders(ReqOrderField request, IServerStreamWriter<OrderField> responseStream, ServerCallContext context) {
-            List<OrderField> orders;
+        public virtual Task ReqTodayOrders(ReqOrderField request, IServerStreamWriter<OrderField> responseStream, ServerCallContext context) {
+            return WriteAll(request.AccountId, account => account.Orders, responseStream);
+        }
+
+        /// <summary>Streams copies of the logged-in account's items; nothing otherwise.</summary>
+        private async Task WriteAll<T>(string accountId, Func<RelayAccount, List<T>> items, IServerStreamWriter<T> responseStream) where T : IDeepCloneable<T> {
+            List<T> copies;
             lock (lock_) {
-                orders = Find(request.AccountId, out var account) == OperationErrorCodeDef.OperationSucceed
-                    ? account.Orders.Select(o => o.Clone()).ToList() : new List<OrderField>();
+                copies = Find(accountId, out var account) == OperationErrorCodeDef.OperationSucceed
+                    ? items(account).Select(i => i.Clone()).ToList() : new List<T>();
             }
-            foreach (var order in orders) {
-                await responseStream.WriteAsync(order);
+            foreach (var item in copies) {
+                await responseStream.WriteAsync(item);
             }
         }
 
