@@ -141,13 +141,14 @@ namespace IwinCLR {
             if (released_) {
                 return;
             }
+            var connected = Error(0, "");
             try {
                 book_ = JsonSerializer.Deserialize<Dictionary<string, IwinBookAccount>>(File.ReadAllText(config_.Host),
                     new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
-                OnRspFrontConnectEvent?.Invoke(Error(0, ""));
             } catch (Exception e) {
-                OnRspFrontConnectEvent?.Invoke(Error(-1, "cannot reach front " + config_.Host + ": " + e.Message));
+                connected = Error(-1, "cannot reach front " + config_.Host + ": " + e.Message);
             }
+            OnRspFrontConnectEvent?.Invoke(connected);
         }
 
         /// <summary>True when the book gives the account an auth code.</summary>

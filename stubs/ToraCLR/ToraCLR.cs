@@ -137,13 +137,14 @@ namespace ToraCLR {
             if (released_) {
                 return;
             }
+            var connected = Error(0, "");
             try {
                 book_ = JsonSerializer.Deserialize<Dictionary<string, ToraBookAccount>>(File.ReadAllText(config_.Host),
                     new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
-                OnRspFrontConnectEvent?.Invoke(Error(0, ""));
             } catch (Exception e) {
-                OnRspFrontConnectEvent?.Invoke(Error(-1, "cannot reach front " + config_.Host + ": " + e.Message));
+                connected = Error(-1, "cannot reach front " + config_.Host + ": " + e.Message);
             }
+            OnRspFrontConnectEvent?.Invoke(connected);
         }
 
         public void ReqLogin() {
