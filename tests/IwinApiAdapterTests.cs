@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Jupiter.BaseLib;
 using Jupiter.BrokerApiAdapter;
 using Jupiter.TradeApiProtocol;
 using Xunit;
@@ -38,6 +40,9 @@ namespace Tests {
             Assert.IsType<IwinApiAdapter>(adapter);
             Assert.Equal(BrokerApiType.IWIN, adapter.ApiType);
             Assert.NotNull(adapter.RequestTradingAccountData());
+            var preference = ConfigCenter.Instance.PreferenceConfigSection;
+            var runFolder = Assert.Single(Directory.GetDirectories(Path.Combine(preference.TradingFilePath, "iwin", "B1", "2001")));
+            Assert.StartsWith(preference.TraderId, Path.GetFileName(runFolder));
 
             Assert.Throws<Exception>(() => BrokerApiAdapterFactory.Instance.GetSyncBrokerApiAdapter(Config("2002", "wrong")));
         }

@@ -87,7 +87,7 @@ namespace Jupiter.BrokerApiAdapter
             // Each run writes to its own folder named after the trader id and the start time, for
             // example "...\T01093015" for a start at 09:30:15. Two starts in the same second by
             // the same trader share a folder.
-            IwinConfigField_.DataRootPath += string.Format(@"\{0}{1:HHmmss}", ConfigCenter.Instance.PreferenceConfigSection.TraderId, now);
+            IwinConfigField_.DataRootPath = Path.Combine(IwinConfigField_.DataRootPath, string.Format("{0}{1:HHmmss}", ConfigCenter.Instance.PreferenceConfigSection.TraderId, now));
             Directory.CreateDirectory(IwinConfigField_.DataRootPath);
 
             NativeStringToExchangeTypeDict = new Dictionary<string, ExchangeType>()
