@@ -71,7 +71,7 @@ namespace Tests {
             var orders = adapter.RequestOrders();
             Assert.Equal(2, orders.Count);
             var buy = orders.Single(o => o.LocalId == 1);
-            Assert.Equal((OrderSideType.Buy, 100, 10.0, OrderStatusType.NewCreated), (buy.Side, buy.OrderVolume, buy.OrderPrice, buy.OrderStatus));
+            Assert.Equal((OrderSideType.Buy, 100, 10.0, OrderStatusType.Submitted), (buy.Side, buy.OrderVolume, buy.OrderPrice, buy.OrderStatus));
             Assert.Equal(6, buy.Time.Length);
             Assert.Empty(adapter.RequestOrders());
         }

@@ -106,7 +106,7 @@ namespace ToraCLR {
     public class ToraTdAdapter {
         private const sbyte Buy = (sbyte)'0';
         private const sbyte Sell = (sbyte)'1';
-        private const sbyte StatusLive = (sbyte)'3';
+        private const sbyte StatusLive = (sbyte)'2';
         private const sbyte StatusCanceled = (sbyte)'6';
         private const sbyte StatusError = (sbyte)'7';
         private const sbyte SubmitRejected = (sbyte)'4';

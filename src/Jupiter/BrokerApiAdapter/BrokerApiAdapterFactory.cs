@@ -22,8 +22,8 @@ namespace Jupiter.BrokerApiAdapter {
             var key = MakeBrokerApiKey(ApiType, accountConfig.AccountInformation.BrokerName, accountConfig.AccountInformation.AccountNo);
             SyncBrokerApiAdapter apiAdapter;
             // Only a hit returns early; a miss builds, initializes and stores a new adapter, so
-            // two callers missing at once can each build and initialize one, and only the first is
-            // kept by TryAdd.
+            // two callers missing at once can each build and initialize one. Only the first is
+            // kept by TryAdd; the other caller releases its own and returns the kept one.
             if (syncApiAdapterDict_.TryGetValue(key, out apiAdapter)) {
                 return apiAdapter;
             } else {
@@ -45,7 +45,10 @@ namespace Jupiter.BrokerApiAdapter {
                     // initialized with the config of the call that created it.
                     apiAdapter.Init(accountConfig);
                     key = MakeBrokerApiKey(ApiType, accountConfig.AccountInformation.BrokerName, accountConfig.AccountInformation.AccountNo);
-                    syncApiAdapterDict_.TryAdd(key, apiAdapter);
+                    if (!syncApiAdapterDict_.TryAdd(key, apiAdapter)) {
+                        apiAdapter.Release();
+                        apiAdapter = syncApiAdapterDict_[key];
+                    }
                 }
                 return apiAdapter;
             }

@@ -103,8 +103,8 @@ namespace Jupiter.BrokerApiAdapter
                 {    "a"  ,    OrderStatusType.Pending     },
                 {    "b"  ,    OrderStatusType.Pending     },
                 {    "c"  ,    OrderStatusType.Pending     },
-                {    "3"  ,    OrderStatusType.PartiallyFilled },
-                {    "1"  ,    OrderStatusType.PartialCanceled },
+                {    "3"  ,    OrderStatusType.Pending     },
+                {    "1"  ,    OrderStatusType.PartiallyFilled },
                 {    "0"  ,    OrderStatusType.OsCompleted      },
                 {    "2"  ,    OrderStatusType.OsCanceled    },
                 {    "4"  ,    OrderStatusType.OsCanceled    },
@@ -290,10 +290,17 @@ namespace Jupiter.BrokerApiAdapter
             now = DateTime.Now;
             IwinTdAdapter_.ReqPositions();
             
-            // Ends only when OnRspPosition sees the last packet or an error.
+            // Ends when OnRspPosition sees the last packet or an error, or after req_time_out as
+            // in RequestTradingAccountData.
             while (!isRspPositionInfoFinished_)
             {
                 Thread.Sleep(100);
+
+                if (CheckIsTimeout(now, reqTimeout_))
+                {
+                    logger_.Error("IwinApiAdapter|RequestPositions|" + accountId_ + ": 操作超时");
+                    break;
+                }
             }
 
             //提取出持仓
@@ -321,15 +328,21 @@ namespace Jupiter.BrokerApiAdapter
 
         public override List<OrderData> RequestOrders(HashSet<string> targetInstrumentIds = null, HashSet<string> excludedMarketIdSet = null)
         {
-            // Swaps in an empty map, so each order update is handed out once and later calls see
-            // only updates that arrived since. OnRtnOrder may still be adding to the old map while
-            // its values are copied.
-            var rspOrderDataMap = rtnOrderDataMap_;
+            // Takes each order out of the map, so each order update is handed out once and later
+            // calls see only updates that arrived since. An update that OnRtnOrder adds meanwhile
+            // stays in the map for the next call.
+            var rtnOrderList = new List<OrderData>();
             // Orders dropped by targetInstrumentIds are not put back, so they are not returned on
             // a later call.
-            rtnOrderDataMap_ = new ConcurrentDictionary<string, OrderData>();
+            foreach (var marketId in rtnOrderDataMap_.Keys)
+            {
+                OrderData orderData = null;
+                if (rtnOrderDataMap_.TryRemove(marketId, out orderData))
+                {
+                    rtnOrderList.Add(orderData);
+                }
+            }
 
-            var rtnOrderList = rspOrderDataMap.Values.ToList();
             if (!Utils.CheckEmpty(targetInstrumentIds))
             {
                 rtnOrderList = rtnOrderList.Where((i) =>
@@ -708,9 +721,10 @@ namespace Jupiter.BrokerApiAdapter
             // fields, so the two formats must stay in step. It is also the key of
             // rtnOrderDataMap_, so later returns for the same order replace earlier ones.
             orderData.MarketId = string.Format("{0}.{1}.{2}", data.FrontId, data.SessionId, data.OrderRef);
-            // These submit status codes mark a broker rejection, so they override whatever status
-            // the order status map gave. The broker's StatusMsg is carried as the error text.
-            if (data.OrderSubmitStatus == 52 || data.OrderSubmitStatus == 53 || data.OrderSubmitStatus == 54)
+            // Submit status '4' (52) marks an insert rejected by the broker, so it overrides
+            // whatever status the order status map gave. A refused cancel or modify ('5', '6')
+            // leaves the order as it was. The broker's StatusMsg is carried as the error text.
+            if (data.OrderSubmitStatus == 52)
             {
                 orderData.OrderStatus = OrderStatusType.Rejected;
                 orderData.ErrorInfo = new TransactionErrorInfo() { ErrorCode = TransactionErrorCode.RejectedByBroker, ErrorMsg = data.StatusMsg };

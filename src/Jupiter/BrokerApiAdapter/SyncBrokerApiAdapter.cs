@@ -768,14 +768,22 @@ namespace Jupiter.BrokerApiAdapter {
                     // CopyRead reads a private copy so the broker's writer is not held up; the
                     // copy name carries the account id and a random four-digit code so several
                     // accounts reading the same file do not share a temp file.
+                    // The stream is closed and the copy deleted even when DoRead throws.
                     if (CopyRead) {
                         var file = CopyTempFile();
                         if (File.Exists(file)) {
-                            elementsGroup = DoRead(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), out readSucceeded);
-                            File.Delete(file);
+                            try {
+                                using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+                                    elementsGroup = DoRead(stream, out readSucceeded);
+                                }
+                            } finally {
+                                File.Delete(file);
+                            }
                         }
                     } else {
-                        elementsGroup = DoRead(fileInfo_.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite), out readSucceeded);
+                        using (var stream = fileInfo_.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+                            elementsGroup = DoRead(stream, out readSucceeded);
+                        }
                     }
                     var end_time = DateTime.Now;
                     this.logger_.Info($"{funcTracePrefix_}|{nameof(ReadMore)}|{AccountId}: {SourcePath} read file finished cost time => {(end_time - begin_time).TotalMilliseconds}ms");

@@ -21,8 +21,8 @@ namespace Jupiter.BrokerApiAdapter
         private ToraConfigField toraConfigField_ = null;
 
         /// <summary>
-        /// Timeout in milliseconds for login, the shareholder query and the account query, as
-        /// checked by CheckIsTimeout.
+        /// Timeout in milliseconds for login, the shareholder query, the account query and the
+        /// position query, as checked by CheckIsTimeout.
         /// </summary>
         private int reqTimeout_;
 
@@ -135,8 +135,8 @@ namespace Jupiter.BrokerApiAdapter
                 { "0", OrderStatusType.OsUnknown },
                 { "1", OrderStatusType.OsUnknown },
                 { "2", OrderStatusType.Submitted },
-                { "3", OrderStatusType.NewCreated },
-                { "4", OrderStatusType.PartiallyFilled },
+                { "3", OrderStatusType.PartiallyFilled },
+                { "4", OrderStatusType.OsCompleted },
                 { "5", OrderStatusType.OsCanceled },
                 { "6", OrderStatusType.OsCanceled },
                 { "7", OrderStatusType.OsError }
@@ -333,11 +333,16 @@ namespace Jupiter.BrokerApiAdapter
 
             toraTdAdapter_.ReqPositions();
 
-            // There is no timeout here. If the final callback never comes, the caller blocks
-            // forever while isInRequesting_ stays true.
+            // If the final callback never comes, the wait ends after reqTimeout_ like the account
+            // query's, and whatever has arrived is still returned.
             while (!isRspPositionInfoFinished_)
             {
                 Thread.Sleep(100);
+                if (CheckIsTimeout(curTime, reqTimeout_))
+                {
+                    logger_.Error("ToraApiAdapter|RequestPositions|" + accountId_ + ": 操作超时");
+                    break;
+                }
             }
 
             // An empty position list returns null, not an empty list. Filtering happens after the
@@ -361,11 +366,18 @@ namespace Jupiter.BrokerApiAdapter
 
         public override List<OrderData> RequestOrders(HashSet<string> targetInstrumentIds = null, HashSet<string> excludedMarketIdSet = null)
         {
-            // The map is swapped for a fresh one, so each call returns only orders updated since
-            // the previous call. The excluded market id set is not applied.
-            var cacheOrderMap = rtnOrderDataMap_;
-            rtnOrderDataMap_ = new ConcurrentDictionary<string, OrderData>();
-            var rtnOrderList = cacheOrderMap.Values.ToList();
+            // Each order is removed from the map as it is taken, so each call returns only orders
+            // updated since the previous call, and an update that arrives meanwhile stays in the
+            // map for the next call. The excluded market id set is not applied.
+            var rtnOrderList = new List<OrderData>();
+            foreach (var marketId in rtnOrderDataMap_.Keys)
+            {
+                OrderData orderData;
+                if (rtnOrderDataMap_.TryRemove(marketId, out orderData))
+                {
+                    rtnOrderList.Add(orderData);
+                }
+            }
             if (!Utils.CheckEmpty(targetInstrumentIds))
             {
                 rtnOrderList = rtnOrderList.Where(i => targetInstrumentIds.Contains(i.InstrumentId)).ToList();
